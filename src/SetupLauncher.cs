@@ -48,7 +48,7 @@ internal static class SetupLauncher
         form.Controls.Add(title);
         form.Controls.Add(bar);
 
-        string error = null;
+        string error = "L'installation a été interrompue.";
         form.Shown += delegate
         {
             Thread worker = new Thread(delegate()
@@ -78,19 +78,25 @@ internal static class SetupLauncher
                             done++;
                             if (done % 20 == 0 || done == count)
                             {
-                                form.BeginInvoke(new Action(delegate
+                                try
                                 {
-                                    bar.Value = done * 100 / count;
-                                }));
+                                    form.BeginInvoke(new Action(delegate
+                                    {
+                                        bar.Value = done * 100 / count;
+                                    }));
+                                }
+                                catch (InvalidOperationException) { }
                             }
                         }
                     }
+                    error = null;
                 }
                 catch (Exception ex)
                 {
                     error = ex.Message;
                 }
-                form.BeginInvoke(new Action(delegate { form.Close(); }));
+                try { form.BeginInvoke(new Action(delegate { form.Close(); })); }
+                catch (InvalidOperationException) { }
             });
             worker.IsBackground = true;
             worker.Start();

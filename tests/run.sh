@@ -13,6 +13,16 @@ launch() {
     [ ! -e "$work/t1/RenreliaComptaSetup-0.4.4" ]
 }
 
+# Presses Return in the error box; fails when no box comes within 30 s.
+answer() {
+  for attempt in $(seq 150); do
+    box=$(xdotool search --name '^Renrelia Compta$' 2>/dev/null | head -1)
+    [ -n "$box" ] && break
+    sleep 0.2
+  done
+  [ -n "$box" ] && xdotool key --window "$box" Return
+}
+
 refuse() {
   python3 - "$work/evil.zip" <<'PY'
 import sys, zipfile
@@ -24,14 +34,41 @@ PY
   dotnet build src -nologo -v q -p:Payload="$work/evil.zip" -o "$work/refuse" > "$work/build.log" || return 1
   mkdir "$work/t2"
   TMPDIR=$work/t2 timeout 60 mono "$work/refuse/SetupLauncher.exe" > "$work/refuse.out" 2>&1 &
-  xdotool key --window "$(timeout 30 xdotool search --sync --name '^Renrelia Compta$' | head -1)" Return
+  answer; box=$?
   wait $!
-  [ $? = 1 ] && [ -f "$work/t2/RenreliaComptaSetup-0.4.4/dossier/fichier.txt" ] &&
+  [ $? = 1 ] && [ $box = 0 ] && [ -f "$work/t2/RenreliaComptaSetup-0.4.4/dossier/fichier.txt" ] &&
     [ ! -e "$work/t2/evil.txt" ] && ! grep -q PORTABLE_EXECUTABLE_DIR "$work/refuse.out"
 }
 
+cancel() {
+  python3 - "$work/big.zip" stubs/RenreliaCompta/bin/Debug/net48 <<'PY'
+import os, sys, zipfile
+with zipfile.ZipFile(sys.argv[1], 'w') as z:
+    for name in os.listdir(sys.argv[2]):
+        z.write(os.path.join(sys.argv[2], name), name)
+    for i in range(20000):
+        z.writestr('donnees/%05d.txt' % i, 'x')
+PY
+  dotnet build src -nologo -v q -p:Payload="$work/big.zip" -o "$work/cancel" > "$work/build.log" || return 1
+  mkdir "$work/t3"
+  TMPDIR=$work/t3 timeout 60 mono "$work/cancel/SetupLauncher.exe" > "$work/cancel.out" 2>&1 &
+  # Closes the progress window as its close box does, while it is still unpacking.
+  /usr/bin/python3 - "$(timeout 30 xdotool search --sync --onlyvisible --name '^Installation de Renrelia Compta$' | head -1)" <<'PY'
+import sys
+from Xlib import display, protocol
+d = display.Display()
+w = d.create_resource_object('window', int(sys.argv[1]))
+w.send_event(protocol.event.ClientMessage(window=w, client_type=d.intern_atom('WM_PROTOCOLS'),
+                                          data=(32, [d.intern_atom('WM_DELETE_WINDOW'), 0, 0, 0, 0])))
+d.flush()
+PY
+  answer; box=$?
+  wait $!
+  [ $? = 1 ] && [ $box = 0 ] && ! grep -q -e PORTABLE_EXECUTABLE_DIR -e Unhandled "$work/cancel.out"
+}
+
 passed=0 failed=0
-for job in launch refuse; do
+for job in launch refuse cancel; do
   if $job; then passed=$((passed + 1)); else echo "FAIL: $job"; failed=$((failed + 1)); fi
 done
 echo "$passed passed, $failed failed"
