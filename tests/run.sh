@@ -15,6 +15,7 @@ launch() {
 
 # Presses Return in the error box; fails when no box comes within 30 s.
 answer() {
+  local box
   for attempt in $(seq 150); do
     box=$(xdotool search --name '^Renrelia Compta$' 2>/dev/null | head -1)
     [ -n "$box" ] && break
