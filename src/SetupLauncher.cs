@@ -17,7 +17,6 @@ internal static class SetupLauncher
         Application.EnableVisualStyles();
 
         string launcherDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-        string targetDirectory = launcherDirectory;
 
         string temp = Path.Combine(Path.GetTempPath(), "RenreliaComptaSetup-" + Version);
         Form form = new Form
@@ -113,7 +112,7 @@ internal static class SetupLauncher
         ProcessStartInfo info = new ProcessStartInfo(Path.Combine(temp, "Renrelia Compta.exe"));
         info.UseShellExecute = false;
         info.WorkingDirectory = temp;
-        info.EnvironmentVariables["PORTABLE_EXECUTABLE_DIR"] = targetDirectory;
+        info.EnvironmentVariables["PORTABLE_EXECUTABLE_DIR"] = launcherDirectory;
         Process setup = Process.Start(info);
         setup.WaitForExit();
         for (int attempt = 0; attempt < 20; attempt++)
