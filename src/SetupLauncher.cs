@@ -81,7 +81,7 @@ internal static class SetupLauncher
                                 {
                                     form.BeginInvoke(new Action(delegate
                                     {
-                                        bar.Value = done * 100 / count;
+                                        bar.Value = done * bar.Maximum / count;
                                     }));
                                 }
                                 catch (InvalidOperationException) { }
