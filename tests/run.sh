@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Builds the launcher and runs its jobs; needs an X display (xvfb-run -a bash tests/run.sh).
+# Builds the launcher and runs its tests; needs an X display (xvfb-run -a bash tests/run.sh).
 set -u
 cd "$(dirname "$0")/.."
 work=$(mktemp -d)
@@ -35,9 +35,9 @@ PY
   dotnet build src -nologo -v q -p:Payload="$work/evil.zip" -o "$work/refuse" > "$work/build.log" || return 1
   mkdir "$work/t2"
   TMPDIR=$work/t2 timeout 60 mono "$work/refuse/SetupLauncher.exe" > "$work/refuse.out" 2>&1 &
-  answer; box=$?
+  answer; answered=$?
   wait $!
-  [ $? = 1 ] && [ $box = 0 ] && [ -f "$work/t2/RenreliaComptaSetup-0.4.4/dossier/fichier.txt" ] &&
+  [ $? = 1 ] && [ $answered = 0 ] && [ -f "$work/t2/RenreliaComptaSetup-0.4.4/dossier/fichier.txt" ] &&
     [ ! -e "$work/t2/evil.txt" ] && ! grep -q PORTABLE_EXECUTABLE_DIR "$work/refuse.out"
 }
 
@@ -63,14 +63,14 @@ w.send_event(protocol.event.ClientMessage(window=w, client_type=d.intern_atom('W
                                           data=(32, [d.intern_atom('WM_DELETE_WINDOW'), 0, 0, 0, 0])))
 d.flush()
 PY
-  answer; box=$?
+  answer; answered=$?
   wait $!
-  [ $? = 1 ] && [ $box = 0 ] && ! grep -q -e PORTABLE_EXECUTABLE_DIR -e Unhandled "$work/cancel.out"
+  [ $? = 1 ] && [ $answered = 0 ] && ! grep -q -e PORTABLE_EXECUTABLE_DIR -e Unhandled "$work/cancel.out"
 }
 
 passed=0 failed=0
-for job in launch refuse cancel; do
-  if $job; then passed=$((passed + 1)); else echo "FAIL: $job"; failed=$((failed + 1)); fi
+for test in launch refuse cancel; do
+  if $test; then passed=$((passed + 1)); else echo "FAIL: $test"; failed=$((failed + 1)); fi
 done
 echo "$passed passed, $failed failed"
 [ "$failed" = 0 ]
