@@ -13,15 +13,21 @@ launch() {
     [ ! -e "$work/t1/RenreliaComptaSetup-0.4.4" ]
 }
 
-# Presses Return in the error box; fails when no box comes within 30 s.
-answer() {
-  local box
+# Prints the first window that xdotool search finds with these options; fails when none comes within 30 s.
+window() {
+  local id
   for attempt in $(seq 150); do
-    box=$(xdotool search --name '^Renrelia Compta$' 2>/dev/null | head -1)
-    [ -n "$box" ] && break
+    id=$(xdotool search "$@" 2>/dev/null | head -1)
+    [ -n "$id" ] && echo "$id" && return
     sleep 0.2
   done
-  [ -n "$box" ] && xdotool key --window "$box" Return
+  return 1
+}
+
+# Presses Return in the error box.
+answer() {
+  local box
+  box=$(window --name '^Renrelia Compta$') && xdotool key --window "$box" Return
 }
 
 refuse() {
@@ -54,7 +60,7 @@ PY
   mkdir "$work/t3"
   TMPDIR=$work/t3 timeout 60 mono "$work/cancel/SetupLauncher.exe" > "$work/cancel.out" 2>&1 &
   # Closes the progress window as its close box does, while it is still unpacking.
-  /usr/bin/python3 - "$(timeout 30 xdotool search --sync --onlyvisible --name '^Installation de Renrelia Compta$' | head -1)" <<'PY'
+  /usr/bin/python3 - "$(window --onlyvisible --name '^Installation de Renrelia Compta$')" <<'PY'
 import sys
 from Xlib import display, protocol
 d = display.Display()
